@@ -1,0 +1,47 @@
+using System;
+using System.Linq;
+
+using Foundation;
+using AppKit;
+using ObjCRuntime;
+using CoreGraphics;
+
+namespace SpaceElevator.Client.Mac
+{
+	/// <summary>
+	/// Window class the confirm-download XIB instantiates; both constructors run Initialize, which
+	/// does nothing.
+	/// </summary>
+	[Register ("ConfirmDownloadWindow")]
+	public class ConfirmDownloadWindow : NSWindow
+	{
+		#region Constructors
+
+		// Called when created from unmanaged code
+		public ConfirmDownloadWindow (IntPtr handle) : base (handle)
+		{
+			Initialize ();
+		}
+		
+		// Called when created directly from a XIB file
+		[Export ("initWithCoder:")]
+		public ConfirmDownloadWindow (NSCoder coder) : base (coder)
+		{
+			Initialize ();
+		}
+		
+
+		// Shared initialization code
+		void Initialize ()
+		{
+
+		}
+
+		private void ReleaseDesignerOutlets()
+		{
+
+		}
+
+        #endregion
+}
+}
