@@ -204,7 +204,7 @@ namespace SpaceElevator.Client.Mac
 						DownloadStateOutlet.Hidden = true;
 						AnimateProgressBar(true);
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Completed)
+					else if (_model.DownloadingItem.TransferState == TransferState.Finished)
 					{
 						CancelDownloadButtonOutlet.Hidden = true;
 						CompletedProgressBarOutlet.Hidden = true;
@@ -213,7 +213,7 @@ namespace SpaceElevator.Client.Mac
 						DownloadStateOutlet.Hidden = false;
 						DownloadStateOutlet.StringValue = _model.DownloadingItem.TransferState.ToString();
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Failed || _model.DownloadingItem.TransferState == TransferState.Cancelled)
+					else if (_model.DownloadingItem.TransferState == TransferState.Failed || _model.DownloadingItem.TransferState == TransferState.Canceled)
 					{
 						CancelDownloadButtonOutlet.Hidden = true;
 						CompletedProgressBarOutlet.Hidden = true;
@@ -223,7 +223,7 @@ namespace SpaceElevator.Client.Mac
 						DownloadStateOutlet.Hidden = false;
 						DownloadStateOutlet.StringValue = _model.DownloadingItem.TransferState.ToString();
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Selected)
+					else if (_model.DownloadingItem.TransferState == TransferState.None)
 					{
 						CompletedProgressBarOutlet.Hidden = false;
 						CancelDownloadButtonOutlet.Hidden = false;

@@ -240,7 +240,7 @@ namespace SpaceElevator.Client.Mac
 							FileNameOutlet.ToolTip = _model.DownloadingItem.DownloadDetails;
 						});
 					break;
-				case "State":
+				case "TransferState":
 					SetProgressBar();
 					break;
 				case "Progress":
@@ -272,7 +272,7 @@ namespace SpaceElevator.Client.Mac
 						DownloadStateOutlet.Hidden = true;
 						AnimateProgressBar(true);
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Completed)
+					else if (_model.DownloadingItem.TransferState == TransferState.Finished)
 					{
 						PreDownloadInfoOutlet.Hidden = true;
 						CancelDownloadButtonOutlet.Hidden = true;
@@ -283,7 +283,7 @@ namespace SpaceElevator.Client.Mac
 						// state.
 						DownloadStateOutlet.Hidden = false;
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Failed || _model.DownloadingItem.TransferState == TransferState.Cancelled)
+					else if (_model.DownloadingItem.TransferState == TransferState.Failed || _model.DownloadingItem.TransferState == TransferState.Canceled)
 					{
 						PreDownloadInfoOutlet.Hidden = true;
 						CancelDownloadButtonOutlet.Hidden = true;
@@ -293,9 +293,9 @@ namespace SpaceElevator.Client.Mac
 						AnimateProgressBar(false);
 						DownloadStateOutlet.Hidden = false;
 					}
-					else if (_model.DownloadingItem.TransferState == TransferState.Selected)
+					else if (_model.DownloadingItem.TransferState == TransferState.None)
 					{
-						// Pre-download info is shown only while the item is Selected.
+						// Pre-download info is shown only while the item is waiting.
 						PreDownloadInfoOutlet.Hidden = false;
 						CompletedProgressBarOutlet.Hidden = false;
 						CancelDownloadButtonOutlet.Hidden = false;

@@ -112,7 +112,7 @@ namespace SpaceElevator.Client.Mac {
 				Log.ErrorFormat ("User entered non number for MaxChunkSize{0}", maxChunkSizeString);
 				var alert = new NSAlert ();
 				alert.AddButton ( "Ok" );
-				alert.MessageText = String.Format ( "Please enter a valid number between 1048576 and 5228800. Please enter again" );
+				alert.MessageText = String.Format ( "Please enter a valid number between 1048576 and 52428800. Please enter again" );
 				alert.AlertStyle = NSAlertStyle.Critical;
 				alert.RunModal ();
 				// The field is reset to the stored setting, not to the text the user typed, and
@@ -181,10 +181,10 @@ namespace SpaceElevator.Client.Mac {
 			// Make sure user entered a valid chunk size
 			if ( maxChunkSize < 1048576 || maxChunkSize > 52428800 ) {
 				// The accepted range is 1048576 (1 MB) to 52428800 (50 MB) inclusive.
-				Log.ErrorFormat ( "User entered {0} for MaxChunkSize, which is outside the range between 1048576 and 5228800", maxChunkSize );
+				Log.ErrorFormat ( "User entered {0} for MaxChunkSize, which is outside the range between 1048576 and 52428800", maxChunkSize );
 				var alert = new NSAlert ();
 				alert.AddButton ( "Ok" );
-				alert.MessageText = String.Format ( "Maximum Chunk Size should be between 1048576 and 5228800. Please enter again" );
+				alert.MessageText = String.Format ( "Maximum Chunk Size should be between 1048576 and 52428800. Please enter again" );
 				alert.AlertStyle = NSAlertStyle.Critical;
 				alert.RunModal ();
 				return false;

@@ -101,8 +101,8 @@ namespace Ralnedex.SpaceElevator.Domain
         {
             get
             {
-                // With '||' this condition holds for every state, so all files count toward Size.
-                return Files.Where(file => file.TransferState != TransferState.Canceled || file.TransferState != TransferState.Failed).Sum(file => file.Size);
+                // Canceled and failed files do not count toward Size.
+                return Files.Where(file => file.TransferState != TransferState.Canceled && file.TransferState != TransferState.Failed).Sum(file => file.Size);
             }
         }
 
@@ -123,7 +123,7 @@ namespace Ralnedex.SpaceElevator.Domain
             get
             {
                 // Same filter as Size, so Progress compares totals over the same set of files.
-                return Files.Where(file => file.TransferState != TransferState.Canceled || file.TransferState != TransferState.Failed).Sum(file => file.BytesDownloaded);
+                return Files.Where(file => file.TransferState != TransferState.Canceled && file.TransferState != TransferState.Failed).Sum(file => file.BytesDownloaded);
             }
             protected set
             {
@@ -190,6 +190,7 @@ namespace Ralnedex.SpaceElevator.Domain
                 // download path.
                 file.NameIdPairsForDownloadPath.Insert(0, new Tuple<string, string>(nameWithoutId, _id));
                 file.BaseDownloadPath = BaseDownloadPath;
+                file.ParentElevatorProject = this;
                 // This must run after the path parts and BaseDownloadPath are set.
                 file.ShortenPathsIfNeeded(); //must be called before assignment of DownloadFile
                 file.TransferStateChanged += File_TransferStateChanged;
@@ -335,6 +336,13 @@ namespace Ralnedex.SpaceElevator.Domain
 
         private void File_TransferStateChanged(object sender, TransferStateChangedEventArgs e)
         {
+            // When a file ends, the next waiting file starts, unless the project was canceled.
+            if (e.NewState != TransferState.Downloading && e.NewState != TransferState.None && !CancelRequested)
+            {
+                Files.FirstOrDefault(f => f.TransferState == TransferState.None)?.Download();
+            }
+            UpdateProgressAndState();
+            Update();
         }
     }
 }
