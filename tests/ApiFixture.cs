@@ -23,6 +23,8 @@ namespace SpaceElevator.Tests
             Downloads = Path.Combine(root, "downloads");
             Directory.CreateDirectory(Data);
             Directory.CreateDirectory(Downloads);
+            System.Net.ServicePointManager.DefaultConnectionLimit = 20;
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             Server = new ApiServer(Data, Token, codes);
             Server.Start(0);
         }

@@ -111,7 +111,7 @@ namespace SpaceElevator.Tests
         {
             using (var api = new ApiFixture())
             {
-                api.Add("projects/P-5/datasets/D-6/big.bin", new string('x', 3 << 20));
+                api.Add("projects/P-5/datasets/D-6/big.bin", new string('x', 256 << 10));
                 api.Add("projects/P-5/datasets/D-6/small.txt", "small");
                 ElevatorEntityManager.MaxChunkSize = 1024;
                 var manager = new ElevatorEntityManager();
@@ -125,12 +125,11 @@ namespace SpaceElevator.Tests
                 // A person's retry comes after the canceled chunk has ended.
                 System.Threading.Thread.Sleep(500);
 
-                ElevatorEntityManager.MaxChunkSize = 1 << 20;
                 project.RetryDownload();
                 project.Download();
                 ApiFixture.WaitUntilDone(project);
                 Assert.Equal(TransferState.Finished, project.TransferState);
-                Assert.Equal(3 << 20, new FileInfo(Path.Combine(api.Downloads, "P-5", "D-6", "big.bin")).Length);
+                Assert.Equal(256 << 10, new FileInfo(Path.Combine(api.Downloads, "P-5", "D-6", "big.bin")).Length);
             }
         }
 

@@ -115,7 +115,7 @@ namespace BaseSpaceApi
             {
                 string kind = parts[1] == "datasets" ? "dataset" : "run";
                 var items = ScanFiles((k, container) => k == kind && container.Id == parts[2]).ToList();
-                if (!items.Any())
+                if (!items.Any() && !ContainerExists(kind, parts[2]))
                 {
                     Reply(context, 404, new JObject { ["ErrorMessage"] = "Not found" });
                     return;
@@ -189,6 +189,13 @@ namespace BaseSpaceApi
                 }
             }
             return new JObject { ["Items"] = items };
+        }
+
+        private bool ContainerExists(string kind, string id)
+        {
+            return kind == "run"
+                ? Folders(Path.Combine(_dataFolder, "runs")).Any(r => r.Id == id)
+                : Folders(Path.Combine(_dataFolder, "projects")).Any(p => Folders(Path.Combine(p.FullPath, "datasets")).Any(d => d.Id == id));
         }
 
         private static JObject Page(JObject container, JArray items, System.Collections.Specialized.NameValueCollection query)
