@@ -46,6 +46,24 @@ namespace SpaceElevator.Tests
         }
 
         [Fact]
+        public void FailedManifestWalkRaisesItsErrorAndEndsTheProgress()
+        {
+            using (var api = new ApiFixture())
+            {
+                var manager = new ElevatorEntityManager();
+                var errors = new List<string>();
+                manager.ErrorMessagePrompt += (s, e) => errors.Add(e.ErrorMessage);
+                var options = manager.ReadLink(api.ManifestLink("projects=5").Replace(ApiFixture.Token, "wrong"), "client", "secret");
+                bool aborted = false;
+                manager.SearchExecuter.SearchQueryProgressEvent += (s, e) => aborted |= e.Abort;
+
+                Assert.Empty(manager.FindProjects(options, api.Downloads));
+                Assert.Contains("401", errors.Single());
+                Assert.True(aborted);
+            }
+        }
+
+        [Fact]
         public void ManifestWalkOverSeveralPagesGivesProjectsAndRuns()
         {
             using (var api = new ApiFixture())
@@ -152,6 +170,54 @@ namespace SpaceElevator.Tests
                 Assert.Equal("Download Failed", failed.DownloadDetails);
                 Assert.Equal(TransferState.Finished, project.Files.Single(f => f.Name == "b.txt").TransferState);
                 Assert.Equal(TransferState.Failed, project.TransferState);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, 0)]
+        [InlineData(false, 40)]
+        public void NewLinkDuringASearchAsksAndAYesStopsTheSearch(bool proceed, int filesFound)
+        {
+            using (var api = new ApiFixture())
+            {
+                for (int i = 0; i < 40; i++)
+                {
+                    api.Add(string.Format("projects/P-1/samples/S{0}-{0}/many.fastq", i), "m");
+                }
+                var manager = new ElevatorEntityManager();
+                manager.SearchQueryPrompt += (s, e) => e.DoWeProceed = proceed;
+                bool aborted = false;
+                var options = manager.ReadLink(api.Link("query=many&limit=1"), "client", "secret");
+                manager.SearchExecuter.SearchQueryProgressEvent += (s, e) => aborted |= e.Abort;
+                var search = System.Threading.Tasks.Task.Run(() => manager.FindProjects(options, api.Downloads));
+                ApiFixture.WaitFor(() => manager.SearchExecuter.IsASearchGoingOn);
+
+                Assert.Equal(proceed, manager.MayHandleNewLink());
+
+                Assert.Equal(filesFound, search.Result.Sum(p => p.Files.Count));
+                Assert.Equal(proceed, aborted);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        public void TooLittleDiskSpaceIsAskedAbout(bool cancel, bool prepared)
+        {
+            using (var api = new ApiFixture())
+            {
+                string huge = api.Add("projects/P-5/datasets/D-6/huge.bin", string.Empty);
+                using (var file = File.OpenWrite(huge))
+                {
+                    file.SetLength(10L << 40);
+                }
+                var manager = new ElevatorEntityManager();
+                NoDiskSpaceMessageEventArgs asked = null;
+                manager.NoDiskSpaceMessage += (s, e) => { asked = e; e.CancelDownloads = cancel; };
+
+                Assert.Equal(prepared, manager.PrepareDownloads(Find(api, manager, api.ManifestLink("projects=5"))));
+                Assert.Equal("10.00 TB", asked.RequiredSize);
+                Assert.EndsWith("B", asked.AvailableSize);
             }
         }
 
