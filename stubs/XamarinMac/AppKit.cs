@@ -559,7 +559,8 @@ namespace AppKit
         internal List<NSCollectionViewItem> Items { get; } = new List<NSCollectionViewItem>();
 
         /// <summary>
-        /// One item a content object: a copy of the prototype, given the object, then its view.
+        /// One item a content object, in content order: an object still in the content keeps its item;
+        /// a new object gets a copy of the prototype, given the object, then its view.
         /// </summary>
         public NSObject[] Content
         {
@@ -570,12 +571,17 @@ namespace AppKit
             set
             {
                 _content = value ?? new NSObject[0];
+                var kept = Items.ToList();
                 Items.Clear();
                 foreach (var represented in _content)
                 {
-                    var item = (NSCollectionViewItem)Activator.CreateInstance(ItemPrototype.GetType(), new NSCoder(ItemPrototype));
-                    item.RepresentedObject = represented;
-                    var view = item.View;
+                    var item = kept.FirstOrDefault(i => ReferenceEquals(i.RepresentedObject, represented));
+                    if (item == null)
+                    {
+                        item = (NSCollectionViewItem)Activator.CreateInstance(ItemPrototype.GetType(), new NSCoder(ItemPrototype));
+                        item.RepresentedObject = represented;
+                        var view = item.View;
+                    }
                     Items.Add(item);
                 }
             }
