@@ -207,30 +207,41 @@ namespace BaseSpaceApi
             return container;
         }
 
+        /// <summary>
+        /// The file, or the bytes of its Range, read from disk: only the asked-for part is read.
+        /// </summary>
         private static void SendContent(HttpListenerContext context, string fullPath)
         {
-            byte[] content = File.ReadAllBytes(fullPath);
-            long from = 0, to = content.Length - 1;
-            string range = context.Request.Headers["Range"];
-            int status = 200;
-            if (range != null && range.StartsWith("bytes="))
+            using (var file = File.OpenRead(fullPath))
             {
-                string[] bounds = range.Substring(6).Split('-');
-                from = long.Parse(bounds[0]);
-                to = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), content.Length - 1) : content.Length - 1;
-                if (from >= content.Length)
+                long from = 0, to = file.Length - 1;
+                string range = context.Request.Headers["Range"];
+                int status = 200;
+                if (range != null && range.StartsWith("bytes="))
                 {
-                    context.Response.StatusCode = 416;
-                    context.Response.Close();
-                    return;
+                    string[] bounds = range.Substring(6).Split('-');
+                    from = long.Parse(bounds[0]);
+                    to = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), file.Length - 1) : file.Length - 1;
+                    if (from >= file.Length)
+                    {
+                        context.Response.StatusCode = 416;
+                        context.Response.Close();
+                        return;
+                    }
+                    status = 206;
+                    context.Response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, to, file.Length));
                 }
-                status = 206;
-                context.Response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, to, content.Length));
+                context.Response.StatusCode = status;
+                context.Response.ContentLength64 = to - from + 1;
+                file.Seek(from, SeekOrigin.Begin);
+                var buffer = new byte[81920];
+                int read;
+                for (long left = to - from + 1; left > 0 && (read = file.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) > 0; left -= read)
+                {
+                    context.Response.OutputStream.Write(buffer, 0, read);
+                }
+                context.Response.Close();
             }
-            context.Response.StatusCode = status;
-            context.Response.ContentLength64 = to - from + 1;
-            context.Response.OutputStream.Write(content, (int)from, (int)(to - from + 1));
-            context.Response.Close();
         }
 
         private static void Reply(HttpListenerContext context, int status, JObject body)

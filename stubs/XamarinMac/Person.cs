@@ -48,7 +48,7 @@ namespace AppKit
                     break;
                 case "type":
                     string[] nameAndText = rest.Split(new[] { ' ' }, 2);
-                    var field = Outlets(window?.NibOwner).Where(o => o.Key == nameAndText[0]).Select(o => o.Value).FirstOrDefault() as NSControl;
+                    var field = Outlet(window?.NibOwner, nameAndText[0]) as NSControl;
                     if (field == null)
                     {
                         Console.WriteLine("The front window has no field {0}.", nameAndText[0]);
@@ -75,9 +75,8 @@ namespace AppKit
         private static void Click(NSWindow window, string what)
         {
             string[] words = what.Split(' ');
-            int row;
+            int row = -1;
             bool hasRow = words.Length > 1 && int.TryParse(words.Last(), out row);
-            row = hasRow ? int.Parse(words.Last()) : -1;
             string name = hasRow ? string.Join(" ", words.Take(words.Length - 1)) : what;
             NSObject owner = window?.NibOwner;
             IEnumerable<NSView> views = window == null ? Enumerable.Empty<NSView>() : window.ContentView.Tree();
@@ -92,7 +91,7 @@ namespace AppKit
                 owner = items[row];
                 views = items[row].View.Tree();
             }
-            var target = Outlets(owner).Where(o => o.Key == name).Select(o => o.Value).FirstOrDefault()
+            var target = Outlet(owner, name)
                          ?? views.OfType<NSButton>().FirstOrDefault(b => SameTitle(b.Title, name))
                          ?? (hasRow ? null : (object)NSApplication.SharedApplication.MainMenu?.AllItems().FirstOrDefault(i => i.Action != null && SameTitle(i.Title, name)));
             if (target is NSButton)
@@ -112,6 +111,11 @@ namespace AppKit
         private static bool SameTitle(string title, string name)
         {
             return string.Equals(title.TrimEnd('.', '…'), name.TrimEnd('.', '…'), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static object Outlet(NSObject owner, string name)
+        {
+            return Outlets(owner).Where(o => o.Key == name).Select(o => o.Value).FirstOrDefault();
         }
 
         private static IEnumerable<KeyValuePair<string, object>> Outlets(NSObject owner)
