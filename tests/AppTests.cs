@@ -83,7 +83,7 @@ namespace SpaceElevator.Tests
 
             public App(string home, params string[] arguments)
             {
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "001_SpaceElevatorClientMac", "bin", "Debug", "SpaceElevator.Client.Mac.exe");
+                string exe = Path.Combine(Path.GetDirectoryName(typeof(AppTests).Assembly.Location), "..", "..", "..", "001_SpaceElevatorClientMac", "bin", "Debug", "SpaceElevator.Client.Mac.exe");
                 var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", Array.ConvertAll(arguments, a => "\"" + a + "\"")))
                 {
                     UseShellExecute = false,
@@ -110,7 +110,7 @@ namespace SpaceElevator.Tests
             /// </summary>
             public void Expect(string text)
             {
-                Assert.True(Seen(text, 30), "The app did not print " + text + " but:\n" + _output);
+                Assert.True(Seen(text, 30), "The app did not print " + text + " but:\n" + Output);
             }
 
             public void ShowUntil(string text)
@@ -121,13 +121,18 @@ namespace SpaceElevator.Tests
                     Type("show");
                     seen = Seen(text, 0.5);
                 }
-                Assert.True(seen, "The app did not show " + text + " but:\n" + _output);
+                Assert.True(seen, "The app did not show " + text + " but:\n" + Output);
             }
 
             public void ExpectExit()
             {
-                Assert.True(_process.WaitForExit(30000), "The app did not quit:\n" + _output);
+                Assert.True(_process.WaitForExit(30000), "The app did not quit:\n" + Output);
                 Assert.Equal(0, _process.ExitCode);
+            }
+
+            private string Output
+            {
+                get { lock (_output) { return _output.ToString(); } }
             }
 
             private bool Seen(string text, double seconds)
