@@ -48,6 +48,7 @@ namespace SpaceElevator.Tests
                 api.Add("projects/P-5/datasets/D-6/a.txt", "first");
                 api.Add("projects/P-5/datasets/D-6/sub/b.txt", "second");
                 string link = api.ManifestLink("projects=5").Replace("token=" + ApiFixture.Token, "code=code-1");
+                Environment.SetEnvironmentVariable("SPACEELEVATOR_API_SERVER", api.Server.BaseUrl);
                 using (var app = new App(NewFolder(), link))
                 {
                     app.Type("type DownloadPathOutlet " + api.Downloads, "click OK");
@@ -62,7 +63,9 @@ namespace SpaceElevator.Tests
                     app.Expect("one-time-use-only and has now expired");
                     app.Type("Ok", "open " + api.ManifestLink("projects=5"), "type DownloadPathOutlet " + api.Downloads, "click OK");
                     app.Expect("2 of the 2 files already exist in the download folder");
-                    app.Type("Skip", "close");
+                    app.Type("Skip", "open " + api.Link("query=b").Replace(ApiFixture.Token, "wrong"), "type DownloadPathOutlet " + api.Downloads, "click OK");
+                    app.Expect("Query error");
+                    app.Type("Ok", "close");
                     app.ExpectExit();
                 }
             }

@@ -39,21 +39,30 @@ namespace SpaceElevator.Tests
                 manager.ErrorMessagePrompt += (s, e) => errors.Add(e.ErrorMessage);
                 string link = api.Link("code=code-1&query=x", withToken: false);
 
+                ElevatorOptions.TrustedApiServer = ElevatorOptions.DefaultApiServer;
+                Assert.Null(manager.ReadLink(link, "client", "secret"));
+                Assert.Contains("is not the trusted API server", errors.Single());
+
+                ElevatorOptions.TrustedApiServer = api.Server.BaseUrl;
                 Assert.Equal(ApiFixture.Token, manager.ReadLink(link, "client", "secret").Token);
                 Assert.Null(manager.ReadLink(link, "client", "secret"));
-                Assert.Contains("one-time-use-only and has now expired", errors.Single());
+                Assert.Contains("one-time-use-only and has now expired", errors.Last());
             }
         }
 
-        [Fact]
-        public void FailedManifestWalkRaisesItsErrorAndEndsTheProgress()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedManifestWalkOrSearchRaisesItsErrorAndEndsTheProgress(bool search)
         {
             using (var api = new ApiFixture())
             {
+                api.Add("projects/P-5/samples/S-6/a.fastq", "a");
                 var manager = new ElevatorEntityManager();
                 var errors = new List<string>();
                 manager.ErrorMessagePrompt += (s, e) => errors.Add(e.ErrorMessage);
-                var options = manager.ReadLink(api.ManifestLink("projects=5").Replace(ApiFixture.Token, "wrong"), "client", "secret");
+                string link = search ? api.Link("query=fastq") : api.ManifestLink("projects=5");
+                var options = manager.ReadLink(link.Replace(ApiFixture.Token, "wrong"), "client", "secret");
                 bool aborted = false;
                 manager.SearchExecuter.SearchQueryProgressEvent += (s, e) => aborted |= e.Abort;
 
@@ -88,6 +97,42 @@ namespace SpaceElevator.Tests
         }
 
         [Fact]
+        public void ManifestItemWhoseFilesAreGoneIsSkipped()
+        {
+            using (var api = new ApiFixture())
+            {
+                api.Add("projects/P-5/datasets/D-6/a.txt", "stays");
+                // The service's manifest still lists dataset 7, which it no longer has.
+                string manifest = "{\"Items\":[{\"HrefFiles\":\"" + api.Server.BaseUrl + "v2/datasets/7/files?recursive=true\"},"
+                    + "{\"Dataset\":{\"Id\":\"6\",\"Project\":{\"Id\":\"5\",\"Name\":\"P\"}},\"HrefFiles\":\"" + api.Server.BaseUrl + "v2/datasets/6/files?recursive=true\"}],"
+                    + "\"Paging\":{\"TotalCount\":2}}";
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                string manifestUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                using (var listener = new System.Net.HttpListener())
+                {
+                    listener.Prefixes.Add(manifestUrl);
+                    listener.Start();
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        while (listener.IsListening)
+                        {
+                            var context = listener.GetContext();
+                            byte[] body = System.Text.Encoding.UTF8.GetBytes(manifest);
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.Close();
+                        }
+                    });
+
+                    var projects = Find(api, new ElevatorEntityManager(), api.Link("resourceManifestUri=" + Uri.EscapeDataString(manifestUrl + "manifest?x=1")));
+
+                    Assert.Equal("a.txt", projects.Single().Files.Single().Name);
+                }
+            }
+        }
+
+        [Fact]
         public void SearchGroupsSampleAndAppResultFilesByProject()
         {
             using (var api = new ApiFixture())
@@ -102,6 +147,15 @@ namespace SpaceElevator.Tests
                 Assert.Equal("Alpha-1", project.Name);
                 Assert.Contains(project.Files, f => f is ElevatorSampleFile);
                 Assert.Contains(project.Files, f => f.Name == "out.bam" && !(f is ElevatorSampleFile));
+
+                // Files removed on the service while the search pages end it with those found.
+                var manager = new ElevatorEntityManager();
+                var options = manager.ReadLink(api.Link("query=fastq&limit=1"), "client", "secret");
+                string beta = Path.Combine(api.Data, "projects", "Beta-2");
+                manager.SearchExecuter.SearchQueryProgressEvent += (s, e) => { if (Directory.Exists(beta)) Directory.Delete(beta, true); };
+                var search = System.Threading.Tasks.Task.Run(() => manager.FindProjects(options, api.Downloads));
+                Assert.True(search.Wait(TimeSpan.FromSeconds(20)), "the search did not end");
+                Assert.Equal("s1_R1.fastq", search.Result.Single().Files.Single().Name);
             }
         }
 

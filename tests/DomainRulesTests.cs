@@ -114,6 +114,8 @@ namespace SpaceElevator.Tests
             Assert.Equal(0, project.Size);
             Assert.Equal(TransferState.Canceled, project.TransferState);
             Assert.Equal(Path.Combine("/dl", "P-1"), project.Path);
+            project.Files.Clear();
+            Assert.Equal(Path.Combine("/dl", "P-1"), project.Path);
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace SpaceElevator.Client.Mac
 				? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")
 				: Settings.Default.DownloadPath;
 			ElevatorEntityManager.MaxChunkSize = Settings.Default.MaxChunkSize;
-			_manager.ErrorMessagePrompt += (sender, e) => InvokeOnMainThread(() => Ask(e.ErrorType, e.ErrorMessage, "Ok"));
+			_manager.ErrorMessagePrompt += (sender, e) => BeginInvokeOnMainThread(() => Ask(e.ErrorType, e.ErrorMessage, "Ok"));
 			_manager.PickDownloadFolderPrompt += PickDownloadFolder;
 			_manager.SearchQueryPrompt += (sender, e) => e.DoWeProceed =
 				Ask("Search in progress", "Files are still being found for an earlier link. Stop that and download the new link?", "Yes", "No") == 0;

@@ -162,10 +162,14 @@ namespace Ralnedex.SpaceElevator.Domain
         #region methods
         public virtual void Cancel()
         {
-            // The state is set before the flag. The state guard can reject this change, for
-            // example for a file that is already Finished, but CancelRequested is still set.
-            TransferState = TransferState.Canceled;
-            CancelRequested = true;
+            // State and flag are set under the download lock, so a Download on another thread
+            // sees both or neither. The state guard can reject this change, for example for a
+            // file that is already Finished, but CancelRequested is still set.
+            lock (_downloadLock)
+            {
+                TransferState = TransferState.Canceled;
+                CancelRequested = true;
+            }
             Log.DebugFormat(
                 "Cancel operation on [{0}]{1}",
                 Id,

@@ -241,10 +241,12 @@ namespace Ralnedex.SpaceElevator.Domain
                     }
 
                     // The download runs in the background, and HandleFinishedTask runs whether it
-                    // completed, faulted or was canceled. The return value only means the download
-                    // was started, not that it succeeded.
-                    Task.Factory.StartNew(() => { Client.DownloadFile(_file, AbsoluteDownloadPathToTempFile, _tokenSource.Token); })
-                        .ContinueWith(HandleFinishedTask);
+                    // completed, faulted or was canceled, unless a retry has replaced its token
+                    // source since. The return value only means the download was started, not
+                    // that it succeeded.
+                    var tokenSource = _tokenSource;
+                    Task.Factory.StartNew(() => { Client.DownloadFile(_file, AbsoluteDownloadPathToTempFile, tokenSource.Token); })
+                        .ContinueWith(task => { if (tokenSource == _tokenSource) HandleFinishedTask(task); });
                     triggered=true;
                 }
                 catch (Exception exception)

@@ -21,6 +21,12 @@ namespace Ralnedex.SpaceElevator.Domain
         public const string DefaultApiServer = "https://cloud-test-api.example";
         public const string DefaultServer = "http://basespace.ralnedex.com";
 
+        /// <summary>
+        /// The only API server that a one-time code is exchanged with, since the exchange sends the
+        /// app's client id and secret: DefaultApiServer, or the SPACEELEVATOR_API_SERVER setting.
+        /// </summary>
+        public static string TrustedApiServer { get; set; } = Environment.GetEnvironmentVariable("SPACEELEVATOR_API_SERVER") ?? DefaultApiServer;
+
         public string Token { get; set; }
 
         public string Code { get; set; }
@@ -99,6 +105,12 @@ namespace Ralnedex.SpaceElevator.Domain
                 // code is one-time-use, so any failure here is reported as an expired link.
                 if (!String.IsNullOrWhiteSpace(Code))
                 {
+                    Uri apiUri;
+                    if (!Uri.TryCreate(Api, UriKind.Absolute, out apiUri) ||
+                        Uri.Compare(apiUri, new Uri(TrustedApiServer), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                    {
+                        throw new ArgumentException(String.Format("The link's api {0} is not the trusted API server, so its code was not used.", Api), "arguments");
+                    }
                     try
                     {
                         var settings = new BaseSpaceClientSettings() { BaseSpaceApiUrl = Api };

@@ -83,8 +83,8 @@ namespace Ralnedex.SpaceElevator.Domain
                 // else "RUN_NAME-ID/file1.name" and "RUN_NAME-ID/aload.gz"
                 // which is "DOWNLOAD PATH"/{PROJECTNAME}/{PROJECT_NAME-ID}
                 // or "DOWNLOAD PATH"/{PROJECTNAME}/{RUN_NAME-ID}
-                string[] baseFolders = Files.First().RelativePathToActualFile.Split('/');
-                // Throws if Files is empty, since First has nothing to return.
+                // With no files left, the project's own name is its folder.
+                string[] baseFolders = (Files.FirstOrDefault()?.RelativePathToActualFile ?? Name).Split('/');
                 return System.IO.Path.Combine(BaseDownloadPath, baseFolders.First());
             }
         }

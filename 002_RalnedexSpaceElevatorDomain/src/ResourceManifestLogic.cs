@@ -133,10 +133,10 @@ namespace Ralnedex.SpaceElevator.Domain
 					Files = g.ToArray()
 				});
 
-			// Run files are still keyed by project name and id, so two runs under one project
-			// share one container.
+			// Run files are keyed by their run's id, so two runs under one project get a
+			// container each.
 			var fileContainers2 = allElevatorFiles.Where(f => f.RunId != null)
-				.GroupBy(f => f.ProjectName + "-" + f.ProjectId)
+				.GroupBy(f => f.ProjectName + "-" + f.RunId)
 				.Select(g => new
 				{
 					Id = g.Key,
@@ -177,11 +177,15 @@ namespace Ralnedex.SpaceElevator.Domain
 		{
 			// get first page
 			var href = parentManifest.HrefFiles.ToString();
-			// A one-item probe gives only Paging.TotalCount; a null count is read as zero, and the
-			// method returns early.
-			var totalFiles = CallApiWithRetry<V2FilesList>(href, 1).Paging.TotalCount ?? 0;
+			// A one-item probe gives only Paging.TotalCount; a null list (a 404 or 410 swallowed in
+			// CallApiWithRetry) or a null count is read as zero, and the method returns early.
+			var totalFiles = CallApiWithRetry<V2FilesList>(href, 1)?.Paging?.TotalCount ?? 0;
 			if (totalFiles == 0)
 				return;
+			lock (lockV2FileCounter)
+			{
+				v2FileCounter += totalFiles;
+			}
 
 			// Ceiling division, e.g. 25000 files at 10000 per page gives 2 + 1 = 3 pages, at
 			// offsets 0, 10000 and 20000.
@@ -190,7 +194,7 @@ namespace Ralnedex.SpaceElevator.Domain
 			foreach (var page in batchCounters)
 			{
 				var offset = page * MaxLimitForFiles;
-				var elevatorFiles = CallApiWithRetry<V2FilesList>(href, MaxLimitForFiles, offset).Items
+				var elevatorFiles = (CallApiWithRetry<V2FilesList>(href, MaxLimitForFiles, offset)?.Items ?? new List<V1pre3FileCompact>())
 					.ToArray().Select(x =>
 					{
 						ElevatorFile file = new ElevatorDatasetFile(_legacyClient, x, _baseDownloadPath);

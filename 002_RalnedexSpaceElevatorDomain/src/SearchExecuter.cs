@@ -92,6 +92,7 @@ namespace Ralnedex.SpaceElevator.Domain
                 catch (Exception e)
                 {
                     Log.Error(e);
+                    throw;
                 }
                 finally
                 {
@@ -141,6 +142,12 @@ namespace Ralnedex.SpaceElevator.Domain
                 // Advances by the items actually returned, so a short page is not skipped past: a
                 // Limit of 1000 returning 800 makes the next Offset 800.
                 counter += tmp.Count();
+                // An empty page ends the paging: files removed after the probe would otherwise
+                // keep the total above the counter for ever.
+                if (!tmp.Any())
+                {
+                    break;
+                }
             } while (currentVisibleFiles > counter && CanIContinueWithSearch);
 
             return result.Distinct().ToList();

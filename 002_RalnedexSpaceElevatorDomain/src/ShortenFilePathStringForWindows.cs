@@ -156,10 +156,10 @@ namespace Ralnedex.SpaceElevator.Domain
 							{
 								// d. fileId + extension
 								string fileExtension = string.Empty;
-								// The last dot may sit in a folder name when the file has none, in
-								// which case the "extension" includes the rest of the path.
+								// Only a dot after the last "/" starts an extension; a dot in a folder
+								// name is not one.
 								int indexOfExtensionPeriod = fileRelativeUrl.LastIndexOf(".", StringComparison.Ordinal);
-								if (indexOfExtensionPeriod != -1)
+								if (indexOfExtensionPeriod > fileRelativeUrl.LastIndexOf("/", StringComparison.Ordinal))
 								{
 									fileExtension = fileRelativeUrl.Substring(indexOfExtensionPeriod, (fileRelativeUrl.Length - indexOfExtensionPeriod));
 								}
