@@ -121,8 +121,7 @@ namespace SpaceElevator.Client.Mac
 			base.AwakeFromNib();
 			CancelDownloadButtonOutlet.ToolTip = String.Format("Cancel Download");
 			ShowInFolderOutlet.ToolTip = String.Format("Open download folder");
-			// The model may not be set yet when the nib wakes; the name is then left until a later
-			// update.
+			// The model may not be set yet when the nib wakes; the Model setter then fills the row.
 			if (null != FilenameOutlet && null != _model)
 			{
 				BeginInvokeOnMainThread(
@@ -168,12 +167,18 @@ namespace SpaceElevator.Client.Mac
 			}
 			set
 			{
-				// Each assignment adds a handler and none is removed, so assigning the same model
-				// twice runs SetProgressBar twice per change.
+				// The handler leaves the old model before it joins the new one, so a model assigned
+				// again runs SetProgressBar once per change.
+				if (null != _model)
+				{
+					_model.PropertyChanged -= Entity_PropertyChanged;
+				}
 				_model = value;
 				if (null != _model)
 				{
 					_model.PropertyChanged += Entity_PropertyChanged;
+					// Brings the row into line with a model set after the nib woke.
+					SetProgressBar();
 				}
 			}
 		}
@@ -191,6 +196,7 @@ namespace SpaceElevator.Client.Mac
 			{
 				if (null != CompletedProgressBarOutlet && null != _model)
 				{
+					FilenameOutlet.StringValue = _model.DownloadingItem.Name;
 					// The bar moves by the change since the last update, e.g. from 30 to 45 it
 					// increments by 15; a drop gives a negative step.
 					CompletedProgressBarOutlet.IncrementBy(_model.DownloadingItem.Progress - _lastProgress);

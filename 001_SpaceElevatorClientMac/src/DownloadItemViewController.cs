@@ -14,7 +14,7 @@ namespace SpaceElevator.Client.Mac
 	[Register("DownloadItemViewController")]
 	public class DownloadItemViewController : NSCollectionViewItem
 	{
-		public static readonly ILog Log = LogManager.GetLogger(typeof(DownloadItemChildViewController));
+		public static readonly ILog Log = LogManager.GetLogger(typeof(DownloadItemViewController));
 		bool _isProgressBarAnimating = false;
 		double _lastProgress = 0;
 		/// <summary>

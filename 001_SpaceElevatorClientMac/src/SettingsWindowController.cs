@@ -127,7 +127,7 @@ namespace SpaceElevator.Client.Mac {
 			// Only an existing folder is accepted; the dialog never creates one.
 			bool pathToDownloadsIsValid = Directory.Exists ( DownloadPathOutlet.StringValue );
 			if ( !pathToDownloadsIsValid ) {
-				Log.ErrorFormat ("User entered nonexisting path", DownloadPathOutlet.StringValue);
+				Log.ErrorFormat ("User entered nonexisting path {0}", DownloadPathOutlet.StringValue);
 				var alert = new NSAlert ();
 				alert.AddButton ( "Ok" );
 				alert.MessageText = String.Format ( "The selected download path does not exist or is invalid. Please select a valid path." );

@@ -560,7 +560,8 @@ namespace AppKit
 
         /// <summary>
         /// One item a content object, in content order: an object still in the content keeps its item;
-        /// a new object gets a copy of the prototype, given the object, then its view.
+        /// a new object gets a copy of the prototype with its view, then the object, as AppKit's
+        /// newItemForRepresentedObject: does.
         /// </summary>
         public NSObject[] Content
         {
@@ -579,8 +580,8 @@ namespace AppKit
                     if (item == null)
                     {
                         item = (NSCollectionViewItem)Activator.CreateInstance(ItemPrototype.GetType(), new NSCoder(ItemPrototype));
-                        item.RepresentedObject = represented;
                         var view = item.View;
+                        item.RepresentedObject = represented;
                     }
                     Items.Add(item);
                 }
