@@ -86,7 +86,7 @@ namespace SpaceElevator.Tests
 
             public App(string home, params string[] arguments)
             {
-                string exe = Path.Combine(Path.GetDirectoryName(typeof(AppTests).Assembly.Location), "..", "..", "..", "001_SpaceElevatorClientMac", "bin", "Debug", "SpaceElevator.Client.Mac.exe");
+                string exe = Path.Combine(Path.GetDirectoryName(typeof(AppTests).Assembly.Location), "..", "..", "..", "SpaceElevator.Client.Mac", "bin", "Debug", "SpaceElevator.Client.Mac.exe");
                 var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", Array.ConvertAll(arguments, a => "\"" + a + "\"")))
                 {
                     UseShellExecute = false,
