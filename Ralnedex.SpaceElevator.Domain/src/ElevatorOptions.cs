@@ -90,14 +90,14 @@ namespace Ralnedex.SpaceElevator.Domain
                                 String.IsNullOrEmpty(Code) ? "<none>" : "<hidden>", Api);
                 Log.DebugFormat("SearchRequest <offset = {0} , limit = {1}, sortDir = {2}, sortBy = {3}>", searchOffset, searchLimit, SortDirection.Desc, SearchResultSortByParameters.DateCreated);
 
-                var assmeblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                var assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
                 Version minVersion;
                 // A missing or unparsable minVer skips the version check.
                 if (Version.TryParse(MinVer, out minVersion))
                 {
-                    if (assmeblyVersion < minVersion)
+                    if (assemblyVersion < minVersion)
                     {
-                        throw new Exception(String.Format("Your BaseSpace Sequence Hub Downloader (v{0}) is outdated, please update it to at least v{1}.  ", assmeblyVersion, minVersion));
+                        throw new Exception(String.Format("Your BaseSpace Sequence Hub Downloader (v{0}) is outdated, please update it to at least v{1}.  ", assemblyVersion, minVersion));
                     }
                 }
 

@@ -115,7 +115,7 @@ namespace Ralnedex.SpaceElevator.Domain
 				// returned unchanged.
 				if (totalDirLevel > 3)
 				{
-					string proiectDirNameID = allDirNameId[0];
+					string projectDirNameID = allDirNameId[0];
 					string runOrWorkSpaceDirNameID = allDirNameId[1];
 					string resultDirNameID = allDirNameId[2];
 
@@ -129,7 +129,7 @@ namespace Ralnedex.SpaceElevator.Domain
 					string shortenedResultNameID = ShortenNameIdPair(resultDirNameID);
 
 					// a. shortened workspace/Run/result path
-					string shortCut1 = Path.Combine(downloadRootPath, proiectDirNameID, runOrWorkSpaceDirNameID, shortenedResultNameID, childDepthPath);
+					string shortCut1 = Path.Combine(downloadRootPath, projectDirNameID, runOrWorkSpaceDirNameID, shortenedResultNameID, childDepthPath);
 					if (shortCut1.Length <= MAX_LENGTH)
 					{
 						proposedPath = shortCut1;
@@ -138,7 +138,7 @@ namespace Ralnedex.SpaceElevator.Domain
 					{
 						// b. shortened Run/Workspace path
 						string shortenedRunOrWorkspaceNameID = ShortenNameIdPair(runOrWorkSpaceDirNameID);
-						string shortCut2 = Path.Combine(downloadRootPath, proiectDirNameID, shortenedRunOrWorkspaceNameID, shortenedResultNameID, childDepthPath);
+						string shortCut2 = Path.Combine(downloadRootPath, projectDirNameID, shortenedRunOrWorkspaceNameID, shortenedResultNameID, childDepthPath);
 						if (shortCut2.Length <= MAX_LENGTH)
 						{
 							proposedPath = shortCut2;
@@ -146,7 +146,7 @@ namespace Ralnedex.SpaceElevator.Domain
 						else
 						{
 							// c. shortened project
-							string shortenedProjectNameID = ShortenNameIdPair(proiectDirNameID);
+							string shortenedProjectNameID = ShortenNameIdPair(projectDirNameID);
 							string shortCut3 = Path.Combine(downloadRootPath, shortenedProjectNameID, shortenedRunOrWorkspaceNameID, shortenedResultNameID, childDepthPath);
 							if (shortCut3.Length <= MAX_LENGTH)
 							{
@@ -164,10 +164,10 @@ namespace Ralnedex.SpaceElevator.Domain
 									fileExtension = fileRelativeUrl.Substring(indexOfExtensionPeriod, (fileRelativeUrl.Length - indexOfExtensionPeriod));
 								}
 								string workSpaceFileRelativePath = fileID + fileExtension;
-								string shotCutz4 = Path.Combine(downloadRootPath, shortenedProjectNameID, shortenedRunOrWorkspaceNameID, shortenedResultNameID, workSpaceFileRelativePath);
-								if (shotCutz4.Length <= MAX_LENGTH)
+								string shortCut4 = Path.Combine(downloadRootPath, shortenedProjectNameID, shortenedRunOrWorkspaceNameID, shortenedResultNameID, workSpaceFileRelativePath);
+								if (shortCut4.Length <= MAX_LENGTH)
 								{
-									proposedPath = shotCutz4;
+									proposedPath = shortCut4;
 								}
 								else
 								{
