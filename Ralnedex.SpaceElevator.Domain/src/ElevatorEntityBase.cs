@@ -23,7 +23,7 @@ namespace Ralnedex.SpaceElevator.Domain
 
         public abstract double Progress { get; protected set; }
 
-        public string KiloByteRateString
+        public string MegaByteRateString
         {
             get
             {

@@ -40,7 +40,7 @@ namespace Ralnedex.SpaceElevator.Domain
                         break;
                     case TransferState.Downloading:
                         details = String.Format("Progress: {0}%, Completed: {1}, TransferRate: {2}",
-                                                Progress, CompletedString, KiloByteRateString);
+                                                Progress, CompletedString, MegaByteRateString);
                         break;
                     case TransferState.Canceled:
                         details = "Canceled";

@@ -47,7 +47,7 @@ namespace Ralnedex.SpaceElevator.Domain
         /// Parses the arguments and initializes the Token, Api and SearchRequest properties.
         /// </summary>
         /// <param name="arguments">Querystring which contains the required parameters.</param>
-        public ElevatorOptions(string arguments, string clientId, string secretId)
+        public ElevatorOptions(string arguments, string clientId, string clientSecret)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace Ralnedex.SpaceElevator.Domain
                     try
                     {
                         var settings = new BaseSpaceClientSettings() { BaseSpaceApiUrl = Api };
-                        var tokenRequest = new OAuthV2AccessTokenRequest(clientId, secretId, baseUrl + "/launch/basespacedownloader/start", Code);
+                        var tokenRequest = new OAuthV2AccessTokenRequest(clientId, clientSecret, baseUrl + "/launch/basespacedownloader/start", Code);
                         var client = new BaseSpaceClient(settings, null);
                         // A single retry is used, because a second exchange of the same code would
                         // fail anyway.

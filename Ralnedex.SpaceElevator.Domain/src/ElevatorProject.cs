@@ -25,7 +25,7 @@ namespace Ralnedex.SpaceElevator.Domain
                 if (TransferState == TransferState.Downloading)
                 {
                     return string.Format("Files: {0}, Progress: {1:0.00}%, Completed: {2}, TransferRate: {3}", Files.Count, Progress, CompletedString,
-                               KiloByteRateString);
+                               MegaByteRateString);
                 }
 
                 return string.Format("Files: {0}, Progress: {1:0.00}%  Completed: {2}", Files.Count, Progress, CompletedString);

@@ -26,17 +26,17 @@ namespace Ralnedex.SpaceElevator.Domain
 
 		public static string MakePathWithinWindowsPathLimits(
 			List<Tuple<string, string>>nameId, 
-			string baseUrl, 
+			string downloadRootPath, 
 			string fileRelativeUrl)
 		{
-			string fullPath = FormatPath(nameId, baseUrl, fileRelativeUrl);
+			string fullPath = FormatPath(nameId, downloadRootPath, fileRelativeUrl);
 
 			if (fullPath.Length > MAX_LENGTH)
 			{
 				int oldLength = fullPath.Length;
 				// The second pass truncates names and throws itself if still too long, so the
 				// check at 377 can only repeat that failure.
-				fullPath = FormatPath(nameId, baseUrl, fileRelativeUrl, true);
+				fullPath = FormatPath(nameId, downloadRootPath, fileRelativeUrl, true);
 				Log.DebugFormat("LONG PATH DETECTED: The download path was shortened from {0} to {1} characters", oldLength, fullPath.Length);
 			}
 			if (fullPath.Length > MAX_LENGTH)
@@ -47,7 +47,7 @@ namespace Ralnedex.SpaceElevator.Domain
 			return fullPath;
 		}
 
-		public static string FormatPath(List<Tuple<string, string>>nameId, string baseUrl = "", string fileRelativeUrl = "", bool isTruncate = false)
+		public static string FormatPath(List<Tuple<string, string>>nameId, string downloadRootPath = "", string fileRelativeUrl = "", bool isTruncate = false)
 		{
 			string result = string.Empty;
 
@@ -72,10 +72,10 @@ namespace Ralnedex.SpaceElevator.Domain
                 }
             }
 
-			// Checked before combining, because Path.Combine would discard baseUrl if
+			// Checked before combining, because Path.Combine would discard downloadRootPath if
 			// fileRelativeUrl were rooted.
 			EnsureRelativePathStaysInside(fileRelativeUrl);
-			string path = Path.Combine(baseUrl, result, fileRelativeUrl);
+			string path = Path.Combine(downloadRootPath, result, fileRelativeUrl);
 
 			if (isTruncate)
 			{
