@@ -124,7 +124,7 @@ namespace Ralnedex.SpaceElevator.Domain
 
 			// Files with a ProjectId but no RunId form Project containers; files with neither id
 			// are in no container.
-			var fileContainers1 = allElevatorFiles.Where(f => f.ProjectId != null && f.RunId == null)
+			var projectContainers = allElevatorFiles.Where(f => f.ProjectId != null && f.RunId == null)
 				.GroupBy(f => f.ProjectName + "-" + f.ProjectId)
 				.Select(g => new
 				{
@@ -135,7 +135,7 @@ namespace Ralnedex.SpaceElevator.Domain
 
 			// Run files are keyed by their run's id, so two runs under one project get a
 			// container each.
-			var fileContainers2 = allElevatorFiles.Where(f => f.RunId != null)
+			var runContainers = allElevatorFiles.Where(f => f.RunId != null)
 				.GroupBy(f => f.ProjectName + "-" + f.RunId)
 				.Select(g => new
 				{
@@ -150,7 +150,7 @@ namespace Ralnedex.SpaceElevator.Domain
 			// Union compares the anonymous objects by value, and each holds a distinct Files
 			// array, so no containers are merged. The projection is lazy and builds new
 			// ElevatorProject objects on each enumeration.
-			return fileContainers2.Union(fileContainers1)
+			return runContainers.Union(projectContainers)
 				.Select(x => new ElevatorProject(x.Id, _baseDownloadPath, x.Files, x.ContainerType));
 		}
 

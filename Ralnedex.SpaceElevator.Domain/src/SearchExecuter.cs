@@ -70,13 +70,13 @@ namespace Ralnedex.SpaceElevator.Domain
                                 // The key holds both name and id, e.g. "Proj-123"; the same id
                                 // under another name makes a separate group.
                                 var key = string.Format("{0}-{1}", file.ProjectName, file.ProjectId);
-                                List<ElevatorFile> files1;
-                                if (!groupedByProjectIdFile.TryGetValue(key, out files1))
+                                List<ElevatorFile> projectFiles;
+                                if (!groupedByProjectIdFile.TryGetValue(key, out projectFiles))
                                 {
-                                    files1 = new List<ElevatorFile>();
-                                    groupedByProjectIdFile[key] = files1;
+                                    projectFiles = new List<ElevatorFile>();
+                                    groupedByProjectIdFile[key] = projectFiles;
                                 }
-                                files1.Add(file);
+                                projectFiles.Add(file);
                             }
                             else
                             {
@@ -129,8 +129,8 @@ namespace Ralnedex.SpaceElevator.Domain
                 // The caller's request is changed in place and keeps the last page's Offset after
                 // return.
                 Log.DebugFormat("Fetching records {0} to {1} of {2}.", searchRequest.Offset, searchRequest.Offset + searchRequest.Limit, currentVisibleFiles);
-                var tmp = client.Search(searchRequest).Response.Items;
-                result.AddRange(tmp);
+                var pageItems = client.Search(searchRequest).Response.Items;
+                result.AddRange(pageItems);
                 InvokeQueryProgressEvent(new SearchQueryProgressEventArgs
                 {
                     QueriedFiles = counter,
@@ -141,10 +141,10 @@ namespace Ralnedex.SpaceElevator.Domain
 
                 // Advances by the items actually returned, so a short page is not skipped past: a
                 // Limit of 1000 returning 800 makes the next Offset 800.
-                counter += tmp.Count();
+                counter += pageItems.Count();
                 // An empty page ends the paging: files removed after the probe would otherwise
                 // keep the total above the counter for ever.
-                if (!tmp.Any())
+                if (!pageItems.Any())
                 {
                     break;
                 }
