@@ -274,7 +274,7 @@ namespace Ralnedex.SpaceElevator.Domain
         {
             // The ToList snapshot is needed because Files is cleared before being refilled.
             var existingFiles = Files.Where(file => File.Exists(file.AbsoluteDownloadPathToActualFile)).ToList();
-            var remainingFiles = new List<ElevatorFile>(new List<ElevatorFile>(Files).Except(existingFiles));
+            var remainingFiles = Files.Except(existingFiles).ToList();
             // Clearing and refilling the collection raises a Reset and then one Add per file for
             // any bound view.
             Files.Clear();

@@ -190,12 +190,11 @@ namespace Ralnedex.SpaceElevator.Domain
 			// Ceiling division, e.g. 25000 files at 10000 per page gives 2 + 1 = 3 pages, at
 			// offsets 0, 10000 and 20000.
 			var numBatches = totalFiles / MaxLimitForFiles + (totalFiles % MaxLimitForFiles > 0 ? 1 : 0);
-			var batchCounters = Enumerable.Range(0, numBatches).ToArray();
-			foreach (var page in batchCounters)
+			foreach (var page in Enumerable.Range(0, numBatches))
 			{
 				var offset = page * MaxLimitForFiles;
 				var elevatorFiles = (CallApiWithRetry<V2FilesList>(href, MaxLimitForFiles, offset)?.Items ?? new List<V1pre3FileCompact>())
-					.ToArray().Select(x =>
+					.Select(x =>
 					{
 						ElevatorFile file = new ElevatorDatasetFile(_legacyClient, x, _baseDownloadPath);
 						SetParents(parentManifest, file);

@@ -160,7 +160,7 @@ namespace Ralnedex.SpaceElevator.Domain
             var handler = SearchQueryProgressEvent;
             if (null != handler)
             {
-                SearchQueryProgressEvent(this, e);
+                handler(this, e);
             }
         }
 

@@ -189,7 +189,7 @@ namespace SpaceElevator.Client.Mac {
 				alert.RunModal ();
 				return false;
 			}
-			return true; ;
+			return true;
 		}
 
 
