@@ -35,7 +35,7 @@ namespace Ralnedex.SpaceElevator.Domain
 			{
 				int oldLength = fullPath.Length;
 				// The second pass truncates names and throws itself if still too long, so the
-				// check at 377 can only repeat that failure.
+				// check below can only repeat that failure.
 				fullPath = FormatPath(nameId, downloadRootPath, fileRelativeUrl, true);
 				Log.DebugFormat("LONG PATH DETECTED: The download path was shortened from {0} to {1} characters", oldLength, fullPath.Length);
 			}
@@ -188,10 +188,8 @@ namespace Ralnedex.SpaceElevator.Domain
 		}
 
 		/// <summary>
-		/// Short the entityName and entityId i.e; chuck the name part and keep the entityid part incase of WorkSapce/Run/Project/Result
+		/// Throws when the file's relative path is rooted or climbs out of the download folder.
 		/// </summary>
-		/// <param name="nameIdPair">nameId pair  e.g. "RunComplete-140627_E00473_0043_ABCD2447"</param>
-		/// <returns> entityId only e.g. "140627_E00473_0043_ABCD2447"</returns>
 		private static void EnsureRelativePathStaysInside(string relativePath)
 		{
 			if (string.IsNullOrEmpty(relativePath))
