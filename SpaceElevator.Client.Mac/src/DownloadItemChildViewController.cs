@@ -121,16 +121,8 @@ namespace SpaceElevator.Client.Mac
 			base.AwakeFromNib();
 			CancelDownloadButtonOutlet.ToolTip = String.Format("Cancel Download");
 			ShowInFolderOutlet.ToolTip = String.Format("Open download folder");
-			// The model may not be set yet when the nib wakes; the Model setter then fills the row.
-			if (null != FilenameOutlet && null != _model)
-			{
-				BeginInvokeOnMainThread(
-					()=>
-					{
-						FilenameOutlet.StringValue = _model.DownloadingItem.Name;
-					});
-			}
-			// Brings the row into line with a model set before the nib loaded.
+			// Brings the row, its file name included, into line with a model set before the nib
+			// loaded; a model set later is brought into line by the Model setter.
 			SetProgressBar();
 		}
 
