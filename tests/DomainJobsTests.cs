@@ -106,10 +106,7 @@ namespace SpaceElevator.Tests
                 string manifest = "{\"Items\":[{\"HrefFiles\":\"" + api.Server.BaseUrl + "v2/datasets/7/files?recursive=true\"},"
                     + "{\"Dataset\":{\"Id\":\"6\",\"Project\":{\"Id\":\"5\",\"Name\":\"P\"}},\"HrefFiles\":\"" + api.Server.BaseUrl + "v2/datasets/6/files?recursive=true\"}],"
                     + "\"Paging\":{\"TotalCount\":2}}";
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                string manifestUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
+                string manifestUrl = "http://127.0.0.1:" + BaseSpaceApi.ApiServer.FreeLoopbackPort() + "/";
                 using (var listener = new System.Net.HttpListener())
                 {
                     listener.Prefixes.Add(manifestUrl);

@@ -37,15 +37,24 @@ namespace BaseSpaceApi
         {
             if (port == 0)
             {
-                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                port = FreeLoopbackPort();
             }
             BaseUrl = string.Format("http://127.0.0.1:{0}/", port);
             _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
             _listener.BeginGetContext(OnContext, null);
+        }
+
+        /// <summary>
+        /// A port on 127.0.0.1 that nothing listens on now.
+        /// </summary>
+        public static int FreeLoopbackPort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Stop()
